@@ -12,7 +12,7 @@ namespace ModdingUtils.Utils
     public class Cards
     {
         public static readonly Cards instance = new Cards();
-        internal readonly List<CardInfo> cards = new List<CardInfo>();
+        public readonly List<CardInfo> cards = new List<CardInfo>();
 
         public CardInfo GetCardWithObjectName(string name) => cards.LastOrDefault(card => card.name == name);
 

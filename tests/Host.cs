@@ -53,6 +53,7 @@ public abstract class HostTest : IDisposable
     public void Dispose()
     {
         if (plugin != null) UnityEngine.Object.Destroy(plugin);
+        foreach (Player player in PlayerManager.instance.players.ToArray()) UnityEngine.Object.Destroy(player.gameObject);
         Console.SetOut(console);
     }
 }

@@ -10,7 +10,20 @@ using UnityEngine;
 namespace KeysCards
 {
     [BepInPlugin("com.keys.rounds.KeysCards", "KEYS", "2.2.0")]
-    public class KeysCards : BaseUnityPlugin { }
+    public class KeysCards : BaseUnityPlugin
+    {
+        private void Start()
+        {
+            CustomCard.BuildCard<Cards.DemetersBounty>("KEYS", "Demeter's Bounty");
+            CustomCard.BuildCard<Cards.SnipersNest>("KEYS", "Sniper's Nest");
+            CustomCard.BuildCard<Cards.Alchemist>("KEYS", "Alchemist");
+            CustomCard.BuildCard<Cards.CitrinePotion>("KEYS", "Citrine Potion");
+            CustomCard.BuildCard<Cards.CoralPotion>("KEYS", "Coral Potion");
+            CustomCard.BuildCard<Cards.ColaPotion>("KEYS", "Cola Potion");
+            CustomCard.BuildCard<Cards.CrimsonPotion>("KEYS", "Crimson Potion");
+            CustomCard.BuildCard<Cards.CeruleanPotion>("KEYS", "Cerulean Potion");
+        }
+    }
 }
 
 /// <summary>Poisons the player hit: 10 damage a second for two seconds.</summary>

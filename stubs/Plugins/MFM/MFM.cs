@@ -8,7 +8,10 @@ using UnityEngine;
 namespace MrFuntikMod
 {
     [BepInPlugin("com.MrseFuntik.Rounds.MFM", "MFM", "1.0.0")]
-    public class MFM : BaseUnityPlugin { }
+    public class MFM : BaseUnityPlugin
+    {
+        private void Start() { CustomCard.BuildCard<Cards.BloodPactOfferingCard>("MFM", "Offering"); }
+    }
 }
 
 namespace MrFuntikMod.Cards

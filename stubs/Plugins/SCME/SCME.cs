@@ -5,7 +5,14 @@ using UnboundLib.Cards;
 namespace SCME
 {
     [BepInPlugin("com.Sfinford.Rounds.SCME", "SCME", "3.1.1")]
-    public class SCME : BaseUnityPlugin { }
+    public class SCME : BaseUnityPlugin
+    {
+        private void Start()
+        {
+            CustomCard.BuildCard<Cards.Egg>("SCME", "Egg");
+            CustomCard.BuildCard<Cards.FriedEgg>("SCME", "FriedEgg");
+        }
+    }
 }
 
 namespace SCME.Cards
