@@ -22,6 +22,7 @@ public abstract class HostTest : IDisposable
         Console.SetOut(log);
         Chainloader.PluginInfos.Clear();
         PlayerManager.instance.players.Clear();
+        ModdingUtils.Utils.Cards.instance.cards.Clear();
         PhotonNetwork.OfflineMode = true;
         PhotonNetwork.IsMasterClient = true;
     }
