@@ -28,8 +28,8 @@ public class LoadTests : HostTest
         Assert.Contains("Snake Attack patch could not be applied", Log);
         Assert.Contains("found 1.8.13", Log);
         Assert.Contains("Control Freak fixed 1-second cooldown patch applied", Log);
-        Assert.Empty(HarmonyLib.Harmony.GetAllPatchedMethods().Where(method =>
-            HarmonyLib.Harmony.GetPatchInfo(method).Owners.Contains(EmoPatchMod.Plugin.ModId + ".snakeattack")));
+        Assert.DoesNotContain(HarmonyLib.Harmony.GetAllPatchedMethods(), method =>
+            HarmonyLib.Harmony.GetPatchInfo(method).Owners.Contains(EmoPatchMod.Plugin.ModId + ".snakeattack"));
     }
 
     [Fact]
