@@ -30,11 +30,13 @@ namespace EmoPatchMod
         internal static MethodInfo ConfigureSize;
         /// <summary>Set while a hex runs its second update of the frame.</summary>
         [ThreadStatic] private static bool hexAgain;
+        /// <summary>The buffs Activate made; a running buff of another origin is replaced.</summary>
+        private static readonly HashSet<Component> Permanent = new HashSet<Component>();
 
         internal static bool IsHolder(Player player) => CardUtils.Owns(player, AlchemistType);
 
         /// <summary>
-        /// Every held Potion without a buff gets one, with its modifiers doubled: a multiplier of
+        /// Every held Potion without a permanent buff gets one, with its modifiers doubled: a multiplier of
         /// 1.25 becomes 1.5 and an addition of 0.25 becomes 0.5. The buff applies at its Start.
         /// </summary>
         private static void Activate(Player player)
@@ -42,8 +44,11 @@ namespace EmoPatchMod
             foreach (KeyValuePair<PotionPowers, Type> potion in CardTypes)
             {
                 Type buffType = BuffTypes[(int)potion.Key];
-                if (!CardUtils.Owns(player, potion.Value) || player.GetComponent(buffType) != null) continue;
+                if (!CardUtils.Owns(player, potion.Value) || player.GetComponents(buffType).Any(Permanent.Contains)) continue;
+                // A buff that a block started before Alchemist would run out: a permanent one replaces it.
+                foreach (ReversibleEffect running in player.GetComponents(buffType)) running.Destroy();
                 var buff = (ReversibleEffect)player.gameObject.AddComponent(buffType);
+                Permanent.Add(buff);
                 foreach (object modifier in new object[]
                     { buff.gunStatModifier, buff.characterStatModifiersModifier, buff.characterDataModifier })
                 {
@@ -122,7 +127,7 @@ namespace EmoPatchMod
 
         internal static void ResetPrefix(Player __instance)
         {
-            foreach (ReversibleEffect buff in Buffs(__instance)) buff.Destroy();
+            foreach (ReversibleEffect buff in Buffs(__instance)) { buff.Destroy(); Permanent.Remove(buff); }
         }
     }
 

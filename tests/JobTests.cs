@@ -185,6 +185,7 @@ public class JobTests : HostTest
     {
         Player holder = NewPlayer(0), other = NewPlayer(1);
         Card("__KEYS__Citrine Potion").GetComponent<ApplyCardStats>().Pick(holder);
+        holder.data.block.RPCA_DoBlock(true);
         Card("__KEYS__Alchemist").GetComponent<ApplyCardStats>().Pick(holder);
         Tick();
         Assert.Equal(1.5f, GunOf(holder).damage, 4);
