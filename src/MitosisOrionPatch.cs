@@ -67,8 +67,7 @@ namespace EmoPatchMod
             var orion = __instance.player.GetComponent(OrionType);
             if (orion == null) return;
             object snapshot = snapshotField.GetValue(orion);
-            HashSet<ReversibleEffect> captured;
-            if (snapshot == null || !CapturedEffects.TryGetValue(snapshot, out captured)
+            if (snapshot == null || !CapturedEffects.TryGetValue(snapshot, out HashSet<ReversibleEffect> captured)
                 || !captured.Remove(__instance))
             {
                 return;
@@ -78,11 +77,10 @@ namespace EmoPatchMod
 
         internal static void CapturePostfix(Player ___player, object ___activeSnapshot)
         {
-            HashSet<ReversibleEffect> entries;
             // The first capture of a snapshot wins; later calls for the same snapshot change
             // nothing.
             if (___player == null || ___activeSnapshot == null
-                || CapturedEffects.TryGetValue(___activeSnapshot, out entries)) return;
+                || CapturedEffects.TryGetValue(___activeSnapshot, out _)) return;
             CapturedEffects.Add(___activeSnapshot, new HashSet<ReversibleEffect>(
                 ___player.GetComponents(MitosisType).OfType<ReversibleEffect>().Where(effect => effect.modifiersActive)));
         }
