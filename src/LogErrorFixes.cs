@@ -5,6 +5,7 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using BepInEx;
 using BepInEx.Bootstrap;
 using BepInEx.Logging;
 using HarmonyLib;
@@ -30,7 +31,7 @@ namespace EmoPatchMod
             harmony = new Harmony(Plugin.ModId + ".logerrorfixes");
             foreach (string[] target in Targets)
             {
-                if (!Chainloader.PluginInfos.TryGetValue(target[0], out BepInEx.PluginInfo plugin))
+                if (!Chainloader.PluginInfos.TryGetValue(target[0], out PluginInfo plugin))
                 {
                     log.LogInfo(target[0] + " not installed; its log error fix skipped.");
                     continue;
